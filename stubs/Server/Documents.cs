@@ -144,12 +144,14 @@ namespace Stubs.Server {
         /// <summary>Appends each following document's body to the first's, each on a new page.</summary>
         public static byte[] MergeWord(List<byte[]> docxs) {
             return EditWord(docxs[0], body => {
+                var end = body.GetFirstChild<SectionProperties>();
+
                 foreach (var docx in docxs.Skip(1)) {
                     using (var other = WordprocessingDocument.Open(new MemoryStream(docx), false)) {
-                        body.InsertBefore(new Paragraph(new Run(new Break { Type = BreakValues.Page })), body.GetFirstChild<SectionProperties>());
+                        body.InsertBefore(new Paragraph(new Run(new Break { Type = BreakValues.Page })), end);
 
                         foreach (var element in other.MainDocumentPart.Document.Body.ChildElements.Where(e => e is not SectionProperties)) {
-                            body.InsertBefore(element.CloneNode(true), body.GetFirstChild<SectionProperties>());
+                            body.InsertBefore(element.CloneNode(true), end);
                         }
                     }
                 }
