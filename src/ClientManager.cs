@@ -341,35 +341,36 @@ namespace Core.ClientService.Client {
             var mergePdfParam = new MergePdfParam { MessageId = messageId, FileNameList = fileNameList };
             var streamList = new List<Stream>();
             var streamLengthList = new List<long>();
+            string zipFullPath;
+            string tempDir;
 
             // Every source stays open until the download below has finished, because the proxy
             // call is given the whole list. The names, streams and lengths share one order, so
             // entry n of each list describes the same file.
-            foreach (var srcFullPath in srcFullPathList) {
-                var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            try {
+                foreach (var srcFullPath in srcFullPathList) {
+                    var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
-                streamList.Add(stream);
-                streamLengthList.Add(stream.Length);
-            }
+                    streamList.Add(stream);
+                    streamLengthList.Add(stream.Length);
+                }
 
-            mergePdfParam.StreamLengthList = streamLengthList;
+                mergePdfParam.StreamLengthList = streamLengthList;
 
-            var result = await Proxy.MergePdfAsync(mergePdfParam, streamList, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                var result = await Proxy.MergePdfAsync(mergePdfParam, streamList, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
 
-            string zipFullPath;
-            string tempDir;
+                using (result.Stream) {
+                    tempDir = GetNewTempDir();
+                    zipFullPath = Path.Combine(tempDir, "Download.zip");
 
-            using (result.Stream) {
-                tempDir = GetNewTempDir();
-                zipFullPath = Path.Combine(tempDir, "Download.zip");
-
-                await DownloadAsync(result.Stream, result.StreamLength, zipFullPath, i => cb?.Set(CS_PdfConvertStep.DonwloadConvertedFile, i), token);
-            }
-
-            // The sources are closed only once the result has been fully downloaded.
-            foreach (var stream in streamList) {
-                stream.Close();
-                stream.Dispose();
+                    await DownloadAsync(result.Stream, result.StreamLength, zipFullPath, i => cb?.Set(CS_PdfConvertStep.DonwloadConvertedFile, i), token);
+                }
+            } finally {
+                // The sources are closed once the result has been downloaded, or the job has failed.
+                foreach (var stream in streamList) {
+                    stream.Close();
+                    stream.Dispose();
+                }
             }
 
             var ex = Path.Combine(tempDir, "tgt");
@@ -393,33 +394,34 @@ namespace Core.ClientService.Client {
             var mergeWordParam = new MergeWordParam { MessageId = messageId, FileNameList = fileNameList };
             var streamList = new List<Stream>();
             var streamLengthList = new List<long>();
-
-            // Same ordering rule as the PDF merge: the names, streams and lengths line up by
-            // index.
-            foreach (var srcFullPath in srcFullPathList) {
-                var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-                streamList.Add(stream);
-                streamLengthList.Add(stream.Length);
-            }
-
-            mergeWordParam.StreamLengthList = streamLengthList;
-
-            var result = await Proxy.MergeWordAsync(mergeWordParam, streamList, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-
             string zipFullPath;
             string tempDir;
 
-            using (result.Stream) {
-                tempDir = GetNewTempDir();
-                zipFullPath = Path.Combine(tempDir, "Download.zip");
+            // Same ordering rule as the PDF merge: the names, streams and lengths line up by
+            // index.
+            try {
+                foreach (var srcFullPath in srcFullPathList) {
+                    var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
-                await DownloadAsync(result.Stream, result.StreamLength, zipFullPath, i => cb?.Set(CS_PdfConvertStep.DonwloadConvertedFile, i), token);
-            }
+                    streamList.Add(stream);
+                    streamLengthList.Add(stream.Length);
+                }
 
-            foreach (var stream in streamList) {
-                stream.Close();
-                stream.Dispose();
+                mergeWordParam.StreamLengthList = streamLengthList;
+
+                var result = await Proxy.MergeWordAsync(mergeWordParam, streamList, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+
+                using (result.Stream) {
+                    tempDir = GetNewTempDir();
+                    zipFullPath = Path.Combine(tempDir, "Download.zip");
+
+                    await DownloadAsync(result.Stream, result.StreamLength, zipFullPath, i => cb?.Set(CS_PdfConvertStep.DonwloadConvertedFile, i), token);
+                }
+            } finally {
+                foreach (var stream in streamList) {
+                    stream.Close();
+                    stream.Dispose();
+                }
             }
 
             var ex = Path.Combine(tempDir, "tgt");

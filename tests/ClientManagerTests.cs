@@ -186,6 +186,11 @@ namespace Core.ClientService.Client.Tests {
             var srcs = new List<string> { MakePdf("first.pdf", 500), MakePdf("second.pdf", 300, 400) };
             var dir = await RunPdfJobAsync((tgtDir, cb) => ClientManager.MergePdfAsync(Guid.NewGuid(), srcs, tgtDir, cb));
             Assert.Equal(new double[] { 500, 300, 400 }, PdfWidths(Path.Combine(dir, "first_merge.pdf")));
+
+            // A source that fails to open ends the job, and the sources already opened are closed.
+            srcs.Add(Path.Combine(_root, "missing.pdf"));
+            await Assert.ThrowsAsync<FileNotFoundException>(() => ClientManager.MergePdfAsync(Guid.NewGuid(), srcs, NewDir()));
+            File.Open(srcs[0], FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
@@ -206,6 +211,11 @@ namespace Core.ClientService.Client.Tests {
             var srcs = new List<string> { MakeDocx("a.docx", 2), MakeDocx("b.docx", 1) };
             var dir = await RunPdfJobAsync((tgtDir, cb) => ClientManager.MergeWordAsync(Guid.NewGuid(), srcs, tgtDir, cb));
             Assert.Equal((3, "Page 1Page 2Page 1"), ReadDocx(Path.Combine(dir, "a_merge.docx")));
+
+            // A source that fails to open ends the job, and the sources already opened are closed.
+            srcs.Add(Path.Combine(_root, "missing.docx"));
+            await Assert.ThrowsAsync<FileNotFoundException>(() => ClientManager.MergeWordAsync(Guid.NewGuid(), srcs, NewDir()));
+            File.Open(srcs[0], FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
