@@ -601,25 +601,25 @@ namespace Core.ClientService.Client {
         }
 
         private static async Task<int> PreTranslateFileAsync(Guid messageId, bool isDetectSrcLanguage, string srcFullPath, TgtFileTypeForPdfOrImage tgtFileTypeForPdfOrImage, LanguageType srcLanguageType, LanguageType tgtLanguageType, bool isBilingual = false, bool? isSrcBefore = null, string engineType = null, bool isSaveDebugXlsx = false, TranslateMode translateMode = TranslateMode.Normal, int? splitPages = null, int? previousPages = null, Action<StepInfo<CS_PreTranslateStep>> cb = null, CancellationToken token = default) {
-            var text = new PreTranslateFileParam();
-            text.MessageId = messageId;
-            text.FileName = Path.GetFileName(srcFullPath);
-            text.SrcLanguageType = srcLanguageType;
-            text.TgtLanguageType = tgtLanguageType;
-            text.IsBilingual = isBilingual;
-            text.IsSrcBefore = isSrcBefore;
-            text.IsSaveDebugXlsx = isSaveDebugXlsx;
-            text.TranslateEngineType = engineType;
-            text.IsDetectSrcLanguage = isDetectSrcLanguage;
-            text.TgtFileTypeForPdfOrImage = tgtFileTypeForPdfOrImage;
-            text.SplitPages = splitPages;
-            text.PreviousPages = previousPages;
-            text.TranslateMode = translateMode;
+            var pparam = new PreTranslateFileParam();
+            pparam.MessageId = messageId;
+            pparam.FileName = Path.GetFileName(srcFullPath);
+            pparam.SrcLanguageType = srcLanguageType;
+            pparam.TgtLanguageType = tgtLanguageType;
+            pparam.IsBilingual = isBilingual;
+            pparam.IsSrcBefore = isSrcBefore;
+            pparam.IsSaveDebugXlsx = isSaveDebugXlsx;
+            pparam.TranslateEngineType = engineType;
+            pparam.IsDetectSrcLanguage = isDetectSrcLanguage;
+            pparam.TgtFileTypeForPdfOrImage = tgtFileTypeForPdfOrImage;
+            pparam.SplitPages = splitPages;
+            pparam.PreviousPages = previousPages;
+            pparam.TranslateMode = translateMode;
 
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                text.StreamLength = stream.Length;
+                pparam.StreamLength = stream.Length;
 
-                var result = await Proxy.PreTranslateFileAsync(text, stream, i => cb?.Invoke(i.To<CS_PreTranslateStep>()), token);
+                var result = await Proxy.PreTranslateFileAsync(pparam, stream, i => cb?.Invoke(i.To<CS_PreTranslateStep>()), token);
 
                 return result.SplitCount;
             }
