@@ -125,24 +125,24 @@ namespace Core.ClientService.Client {
         /// and null is returned.
         /// </summary>
         public static async Task<string> MergeTranslateFileAsync(Guid messageId, bool isDetectSrcLanguage, string srcFullPath, string tgtDir, TgtFileTypeForPdfOrImage tgtFileTypeForPdfOrImage, LanguageType srcLanguageType, LanguageType tgtLanguageType, bool isBilingual = false, bool? isSrcBefore = null, string engineType = null, bool isSaveDebugXlsx = false, TranslateMode translateMode = TranslateMode.Normal, int? splitPages = null, int? previousPages = null, Action<StepInfo<CS_MergeTranslateStep>> cb = null, Action<int> splitCount = null, Action<string> splitFileTranslated = null, CancellationToken token = default) {
-            var splitCount2 = await PreTranslateFileAsync(messageId, isDetectSrcLanguage, srcFullPath, tgtFileTypeForPdfOrImage, srcLanguageType, tgtLanguageType, isBilingual, isSrcBefore, engineType, isSaveDebugXlsx, translateMode, splitPages, previousPages, i => cb?.Set(CS_MergeTranslateStep.PreTranslate, i), token);
+            var partCount = await PreTranslateFileAsync(messageId, isDetectSrcLanguage, srcFullPath, tgtFileTypeForPdfOrImage, srcLanguageType, tgtLanguageType, isBilingual, isSrcBefore, engineType, isSaveDebugXlsx, translateMode, splitPages, previousPages, i => cb?.Set(CS_MergeTranslateStep.PreTranslate, i), token);
 
-            splitCount?.Invoke(splitCount2);
+            splitCount?.Invoke(partCount);
 
             // The progress step for the per-part phase depends on how many parts there are.
-            var mStep = Prog.Get_CS_MergeTranslateStep(splitCount2);
+            var partStep = Prog.Get_CS_MergeTranslateStep(partCount);
             string full = null;
 
-            for (var i = 0; i < splitCount2; ++i) {
+            for (var i = 0; i < partCount; ++i) {
                 // full is overwritten on each pass, so after the loop it holds only the last
                 // part's path. Each earlier path is reported through splitFileTranslated as it
                 // completes.
-                full = await TranslateFileAsync(messageId, i, tgtDir, e => cb?.Set(mStep, i, e), token);
+                full = await TranslateFileAsync(messageId, i, tgtDir, e => cb?.Set(partStep, i, e), token);
                 splitFileTranslated?.Invoke(full);
             }
 
             //合并文件
-            if (NeedMergeFile(full, splitCount2)) {
+            if (NeedMergeFile(full, partCount)) {
                 full = await MergeFileAsync(messageId, tgtDir, i => cb?.Set(CS_MergeTranslateStep.Merge, i), token);
             }
 
