@@ -700,10 +700,10 @@ namespace Core.ClientService.Client {
             var tgtPath = CombineInDir(tgtDir, tgtFileName).GetNotExistFilePath();
             // The target name may contain subfolders, so its parent folder is created before the
             // copy.
-            var tgtDir1 = Path.GetDirectoryName(tgtPath);
+            var parentDir = Path.GetDirectoryName(tgtPath);
 
-            if (!Directory.Exists(tgtDir1)) {
-                Directory.CreateDirectory(tgtDir1);
+            if (!Directory.Exists(parentDir)) {
+                Directory.CreateDirectory(parentDir);
             }
 
             File.Copy(tmpPath, tgtPath);
