@@ -735,10 +735,7 @@ namespace Core.ClientService.Client {
         /// The folder name is only a timestamp, and it is not created here.
         /// </summary>
         private static string GetNewTempDir() {
-            var dateTimeText = OtherExtensions.GetTimeStampString();
-
-            var tempDir = Path.Combine(_tempFolder, dateTimeText);
-            return tempDir;
+            return Path.Combine(_tempFolder, OtherExtensions.GetTimeStampString());
         }
 
         /// <summary>
